@@ -1,0 +1,15 @@
+using msclr;
+using msclr.com;
+
+namespace VelroNex.Core
+{
+    /// <summary>
+    /// Only the protected constructor is declared.
+    /// </summary>
+    public class LfGrayscaleThresholdBitmap : LfBitmapSource
+    {
+        protected LfGrayscaleThresholdBitmap()
+        {
+        }
+    }
+}
