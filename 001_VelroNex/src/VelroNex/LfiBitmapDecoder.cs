@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows.Media.Imaging;
 using VelroNex.Core;
+using VelroNex.Internal;
 
 namespace VelroNex
 {
@@ -33,6 +34,117 @@ namespace VelroNex
         public LfiContainerFormat ContainerFormat
         {
             get { return m_format; }
+        }
+
+        /// <summary>Initializes a decoder over an image held in a stream, read from its current position.</summary>
+        /// <param name="stream">The stream; a seekable one is read again, from the same position, for each frame.</param>
+        public LfiBitmapDecoder(Stream stream)
+        {
+            if (stream == null)
+                throw new ArgumentNullException("stream");
+            m_stream = stream;
+            Initialize();
+        }
+
+        /// <summary>Initializes a decoder over an image file.</summary>
+        /// <param name="path">The path of the file, made absolute here.</param>
+        public LfiBitmapDecoder(string path)
+        {
+            if (path == null)
+                throw new ArgumentNullException("path");
+            m_path = Path.GetFullPath(path);
+            if (!File.Exists(m_path))
+                throw new FileNotFoundException(null, m_path);
+            Initialize();
+        }
+
+        /// <summary>Initializes a decoder over an image held in a byte array.</summary>
+        public LfiBitmapDecoder(byte[] buffer)
+        {
+            if (buffer == null)
+                throw new ArgumentNullException("buffer");
+            m_buffer = buffer;
+            Initialize();
+        }
+
+        // Container GUIDs that WIC reports, and the codes TranslateFormatCode maps them from.
+        static readonly Guid[] s_containers =
+        {
+            new Guid("0af1d87e-fcfe-4188-bdeb-a7906471cbe3"), new Guid("1f8a5601-7d4d-4cbd-9c82-1bc8d4eeb9a5"),
+            new Guid("a3a860c4-338f-4c17-919a-fba4b5628f21"), new Guid("163bcc30-e2e9-4f0b-961d-a3e9fdb788a3"),
+            new Guid("1b7cfaf4-713f-473c-bbcd-6137425faeaf"), new Guid("19e4a5aa-5662-4fc5-a0c0-1758028e1057"),
+            new Guid("57a37caa-367a-4540-916b-f183c5093a4b"),
+        };
+        static readonly int[] s_containerCodes = { 1, 3, 4, 10, 20, 30, 32 }; // BMP, GIF, ICO, TIFF, PNG, JPEG, JPEG XR
+
+        // The codec each LfiContainerFormat implies; a TIFF's compression is per frame and not read here.
+        static readonly LfiBitmapCodec[] s_codecs =
+        {
+            LfiBitmapCodec.Unknown, LfiBitmapCodec.Unknown, LfiBitmapCodec.Jpeg, LfiBitmapCodec.Bmp, LfiBitmapCodec.Png,
+            LfiBitmapCodec.Gif, LfiBitmapCodec.Ico, LfiBitmapCodec.Jpeg2000, LfiBitmapCodec.JpegXR, LfiBitmapCodec.Pcx,
+        };
+
+        /// <summary>Runs use on a WIC decoder opened over this decoder's stream, file or buffer.</summary>
+        private unsafe T Open<T>(Wic.DecoderUse<T> use)
+        {
+            if (m_stream != null)
+                return Wic.Decode(null, Wic.ReadAll(m_stream), null, 0, use);
+            return Wic.Decode(m_path, m_buffer, null, 0, use);
+        }
+
+        private unsafe void Initialize()
+        {
+            uint count = Open(d =>
+            {
+                uint n;
+                Guid container;
+                Wic.Check(d->GetFrameCount(&n));
+                Wic.Check(d->GetContainerFormat(&container));
+                int i = Array.IndexOf(s_containers, container);
+                TranslateFormatCode(i < 0 ? 0 : s_containerCodes[i]);
+                return n;
+            });
+            m_frames = new ReadOnlyCollection<LfiBitmapFrame>(new FrameCollection(this, (int)count));
+        }
+
+        /// <summary>
+        /// Reads a frame's size, format and resolution; its pixels are decoded when it is asked for them.
+        /// </summary>
+        internal unsafe LfiBitmapFrame GetFrame(int frameIndex)
+        {
+            return Open(d =>
+            {
+                IWICBitmapSource* f = Wic.Frame(d, frameIndex);
+                try
+                {
+                    LfiBitmapFrame frame = new LfiBitmapFrame();
+                    frame.m_decoder = this;
+                    frame.m_frameIndex = frameIndex;
+                    frame.m_codec = s_codecs[(int)m_format];
+                    frame.m_format = Wic.Stat(f, out frame.m_width, out frame.m_height, out frame.m_dpiX, out frame.m_dpiY);
+                    return frame;
+                }
+                finally { Wic.Release(f); }
+            });
+        }
+
+        /// <summary>
+        /// The palette of a frame, else the file's global one, else the fixed one a gray format implies;
+        /// null when there is none.
+        /// </summary>
+        internal unsafe LfBitmapPalette GetCorePalette(int frameIndex)
+        {
+            return Open(d =>
+            {
+                IWICBitmapSource* f = Wic.Frame(d, frameIndex);
+                try
+                {
+                    int w, h;
+                    double x, y;
+                    return Wic.Palette(f, d, Wic.Stat(f, out w, out h, out x, out y));
+                }
+                finally { Wic.Release(f); }
+            });
         }
 
         internal System.Windows.Media.Imaging.BitmapPalette GetPalette(int frameIndex)

@@ -172,8 +172,9 @@ namespace VelroNex
             get
             {
                 // Converts on every call, so fixed palettes map to the shared WPF instances while
-                // custom ones get a new BitmapPalette each time.
-                return ToBitmapPalette(m_bitmap.Palette);
+                // custom ones get a new BitmapPalette each time; a format without one gives null.
+                Core.LfBitmapPalette palette = m_bitmap.Palette;
+                return palette == null ? null : ToBitmapPalette(palette);
             }
         }
 

@@ -140,6 +140,76 @@ namespace VelroNex.Core
             return new LfBitmapPalette(colors);
         }
 
+        /// <summary>
+        /// Gets the palette of the bitmap, or null when its format has none.
+        /// </summary>
+        public LfBitmapPalette Palette { get { return m_palette; } }
+
+        /// <summary>
+        /// Re-reads size, format, resolution and palette from the attached WIC bitmap.
+        /// </summary>
+        internal unsafe void StatImage()
+        {
+            IWICBitmapSource* src = Wic.Source(this);
+            m_format = Wic.Stat(src, out m_width, out m_height, out m_dpiX, out m_dpiY);
+            m_palette = Wic.Palette(src, null, m_format);
+        }
+
+        /// <summary>
+        /// Returns a new IWICBitmap holding a copy of the pixels (the caller releases it), or zero once
+        /// disposed.
+        /// </summary>
+        public unsafe IntPtr GetUnknown()
+        {
+            if (!m_pBitmapSrc)
+                return IntPtr.Zero;
+            IWICBitmap* copy = Wic.Copy(Wic.Source(this));
+            int hr = copy->SetResolution(m_dpiX, m_dpiY);
+            if (hr < 0)
+                Wic.Release(copy);
+            Wic.Check(hr);
+            return (IntPtr)copy;
+        }
+
+        /// <summary>
+        /// Copies the pixels of sourceRect (the whole bitmap when empty) into buffer, rows stride bytes
+        /// apart.
+        /// </summary>
+        public unsafe void CopyPixels(Int32Rect sourceRect, IntPtr buffer, int bufferSize, int stride)
+        {
+            if (buffer == IntPtr.Zero)
+                throw new ArgumentNullException("buffer");
+            if (stride < 1)
+                throw new ArgumentOutOfRangeException("stride");
+            if (sourceRect.IsEmpty)
+                sourceRect = new Int32Rect(0, 0, m_width, m_height);
+            else if (sourceRect.X < 0 || sourceRect.Y < 0 || sourceRect.X + sourceRect.Width > m_width || sourceRect.Y + sourceRect.Height > m_height)
+                throw new ArgumentOutOfRangeException("sourceRect");
+            WICRect r = new WICRect(sourceRect);
+            Wic.Check(Wic.Source(this)->CopyPixels(&r, (uint)stride, (uint)bufferSize, (byte*)buffer));
+        }
+
+        /// <summary>
+        /// Copies all pixels into a one-dimensional array, starting at element offset.
+        /// </summary>
+        public void CopyPixels(Array pixels, int stride, int offset)
+        {
+            CopyPixels(Int32Rect.Empty, pixels, stride, offset);
+        }
+
+        public void CopyPixels(Int32Rect sourceRect, Array pixels, int stride, int offset)
+        {
+            Wic.Pinned(pixels, offset, (p, size) => CopyPixels(sourceRect, p, size, stride));
+        }
+
+        /// <summary>
+        /// Makes this bitmap an independent copy of source's pixels, resolution and palette.
+        /// </summary>
+        protected virtual unsafe void CloneFrom(LfBitmapSource source)
+        {
+            Wic.Attach(this, Wic.AddRef(Wic.Source(source)), source.m_dpiX, source.m_dpiY);
+        }
+
         private void ReleaseManagedResources()
         {
             m_pBitmapSrc.Release();

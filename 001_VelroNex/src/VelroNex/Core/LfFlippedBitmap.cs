@@ -2,6 +2,7 @@ using System;
 using msclr;
 using msclr.com;
 using System.Windows;
+using VelroNex.Internal;
 
 namespace VelroNex.Core
 {
@@ -20,8 +21,8 @@ namespace VelroNex.Core
             {
                 if (source == null)
                     throw new ArgumentNullException("source");
-                // A null native source pointer marks a disposed LfBitmapSource.
-                if (source.m_pBitmapSrc == null)
+                // A source whose native pointer is released marks a disposed LfBitmapSource.
+                if (!source.m_pBitmapSrc)
                     throw new ArgumentException("The LfBitmapSource instance has been disposed.", "source");
 
                 DoFlip(source, rotationAngle, options);
@@ -42,7 +43,7 @@ namespace VelroNex.Core
             {
                 if (source == null)
                     throw new ArgumentNullException("source");
-                if (source.m_pBitmapSrc == null)
+                if (!source.m_pBitmapSrc)
                     throw new ArgumentException("The LfBitmapSource instance has been disposed.", "source");
 
                 // A rotation angle of zero means only the flip in options is applied.
@@ -55,6 +56,19 @@ namespace VelroNex.Core
                 if (!passed)
                     Dispose(true);
             }
+        }
+
+        /// <summary>
+        /// WIC flips the source; a nonzero angle (clockwise degrees) then turns the flipped image
+        /// whole, through LfRotatedBitmap.
+        /// </summary>
+        private unsafe void DoFlip(LfBitmapSource source, int rotationAngle, LfiFlipOptions options)
+        {
+            int flags = ((options & LfiFlipOptions.FlipHorizontal) != 0 ? 8 : 0) | ((options & LfiFlipOptions.FlipVertical) != 0 ? 16 : 0);
+            Wic.Attach(this, Wic.FlipRotate(Wic.Source(source), flags), source.DpiX, source.DpiY);
+
+            if (rotationAngle % 360 != 0)
+                LfRotatedBitmap.Rotate(this, this, rotationAngle, LfiRotationOptions.AllowResize | LfiRotationOptions.AllowInterpolation);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using msclr;
 using VelroNex;
+using VelroNex.Internal;
 
 namespace VelroNex.Core {
     public partial class LfResizedBitmap : LfBitmapSource {
@@ -68,6 +69,42 @@ namespace VelroNex.Core {
             } finally {
                 if (!bAllocated) {
                     Dispose(true);
+                }
+            }
+        }
+
+        private unsafe void DoResize(LfBitmapSource source, int newPixelWidth, int newPixelHeight, LfiResizeOptions options) {
+            // The pixel size changes and the dpi is kept, so the display size follows the pixels.
+            bool interpolate = (options & LfiResizeOptions.AllowInterpolation) != 0;
+            Wic.Attach(this, Wic.Scale(Wic.Source(source), newPixelWidth, newPixelHeight, interpolate), source.DpiX, source.DpiY);
+        }
+
+        /// <summary>
+        /// The source checks above, shared by the other transforms.
+        /// </summary>
+        internal static void CheckSource(LfBitmapSource source) {
+            if (null == source) {
+                throw new ArgumentNullException("source");
+            }
+            if (!source.m_pBitmapSrc) {
+                throw new ArgumentException("The LfBitmapSource instance has been disposed.", "source");
+            }
+        }
+
+        /// <summary>
+        /// Runs a transform constructor's work after CheckSource; any throw disposes the partly
+        /// built target, as the constructors above do.
+        /// </summary>
+        internal static void Build(LfBitmapSource target, LfBitmapSource source, Action work) {
+            bool bAllocated = false;
+
+            try {
+                CheckSource(source);
+                work();
+                bAllocated = true;
+            } finally {
+                if (!bAllocated) {
+                    target.Dispose();
                 }
             }
         }

@@ -12,6 +12,22 @@ namespace msclr._detail
         }
 
         /// <summary>
+        /// Shares the other's pointer, adding a reference of its own.
+        /// </summary>
+        public WicBitmapSourcePointer(WicBitmapSourcePointer other)
+        {
+            ptr = other.ptr;
+            if (ptr != null)
+                System.Runtime.InteropServices.Marshal.AddRef((IntPtr)ptr);
+        }
+
+        public void ReleasePointer()
+        {
+            VelroNex.Internal.Wic.Release(ptr);
+            ptr = null;
+        }
+
+        /// <summary>
         /// Returns the raw pointer without adding a reference, so the caller must not release it.
         /// </summary>
         public IWICBitmapSource* op_MemberSelection()

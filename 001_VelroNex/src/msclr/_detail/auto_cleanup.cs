@@ -12,6 +12,21 @@ namespace msclr._detail {
             ptr = p;
         }
 
+        /// <summary>
+        /// Shares the other's pointer, adding a reference of its own.
+        /// </summary>
+        public unsafe NativeBitmapHandle(NativeBitmapHandle other) {
+            ptr = other.ptr;
+            if (ptr != null) {
+                System.Runtime.InteropServices.Marshal.AddRef((IntPtr)ptr);
+            }
+        }
+
+        public unsafe void ReleasePointer() {
+            VelroNex.Internal.Wic.Release(ptr);
+            ptr = null;
+        }
+
         [SpecialName]
         public unsafe IWICBitmap* op_MemberSelection() {
             return ptr;
@@ -40,6 +55,21 @@ namespace msclr._detail {
         /// </summary>
         public unsafe NativeBitmapLockHandle(IWICBitmapLock* p) {
             ptr = p;
+        }
+
+        /// <summary>
+        /// Shares the other's pointer, adding a reference of its own.
+        /// </summary>
+        public unsafe NativeBitmapLockHandle(NativeBitmapLockHandle other) {
+            ptr = other.ptr;
+            if (ptr != null) {
+                System.Runtime.InteropServices.Marshal.AddRef((IntPtr)ptr);
+            }
+        }
+
+        public unsafe void ReleasePointer() {
+            VelroNex.Internal.Wic.Release(ptr);
+            ptr = null;
         }
 
         [SpecialName]

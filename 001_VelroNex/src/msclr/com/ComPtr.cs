@@ -62,10 +62,18 @@ namespace msclr.com
         /// Gets a boolean indicating whether this object instance is invalid,
         /// that is, whether it wraps no COM interface pointer.
         /// </summary>
-        public bool op_LogicalNot()
+        public static bool operator !(ComPtr p)
         {
             // Returns true when no interface is wrapped, mirroring the native "!ptr" test.
-            return obj_rcw == null ? true : false;
+            return p.obj_rcw == null ? true : false;
+        }
+
+        /// <summary>
+        /// Returns a new reference to the wrapped IWICBitmapSource (the caller releases it), or null.
+        /// </summary>
+        public unsafe IWICBitmapSource* GetInterface()
+        {
+            return (IWICBitmapSource*)VelroNex.Internal.Wic.Query(obj_rcw, IWICBitmapSource.IID);
         }
 
         private unsafe void assign(IWICBitmapSource* right)

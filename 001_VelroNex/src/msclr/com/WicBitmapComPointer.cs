@@ -58,6 +58,14 @@ namespace msclr.com
             }
         }
 
+        /// <summary>
+        /// Returns a new reference to the wrapped IWICBitmap (the caller releases it), or null.
+        /// </summary>
+        public IWICBitmap* GetInterface()
+        {
+            return (IWICBitmap*)VelroNex.Internal.Wic.Query(obj_rcw, IWICBitmap.IID);
+        }
+
         public void op_MemberSelection(ref NativeBitmapHandle p)
         {
             // The temporary handle is always disposed; the copy handed to the caller keeps its own

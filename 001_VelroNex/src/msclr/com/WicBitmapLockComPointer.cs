@@ -57,6 +57,14 @@ namespace msclr.com
             }
         }
 
+        /// <summary>
+        /// Returns a new reference to the wrapped IWICBitmapLock (the caller releases it), or null.
+        /// </summary>
+        public IWICBitmapLock* GetInterface()
+        {
+            return (IWICBitmapLock*)VelroNex.Internal.Wic.Query(obj_rcw, IWICBitmapLock.IID);
+        }
+
         public void op_MemberSelection(ref NativeBitmapLockHandle p)
         {
             // The temporary handle is always disposed, even if copying it throws.

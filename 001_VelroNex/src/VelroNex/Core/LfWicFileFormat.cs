@@ -1,0 +1,28 @@
+namespace VelroNex.Core
+{
+    /// <summary>
+    /// File formats by the codes LfiBitmapDecoder.TranslateFormatCode reads: TIFF kinds are 10-17.
+    /// </summary>
+    internal enum LfWicFileFormat
+    {
+        BMP = 1,
+        GIF = 3,
+        PCX = 5,
+        UncompressedTiff = 10,
+        CCITT4 = 11,
+        LZW = 12,
+        ZipCompression = 13,
+        TiffJPEG = 14,
+        PNG = 20,
+        JPEG = 30,
+        JPEGXR = 32
+    }
+
+    /// <summary>
+    /// Core name that the using aliases in LfiImaging.cs and LfiImagingExtended.cs refer to; the
+    /// converter's settings live in LfiImageConverter.
+    /// </summary>
+    internal static class LfImageConverter
+    {
+    }
+}
