@@ -12,10 +12,10 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
     {
         string _storageQueueAccount = ConfigurationManager.AppSettings["StorageQueueAccount"];
         /// <summary>
-        /// Blob transfers use this fixed connection string, while queue reads and deletes use the
+        /// Blob transfers use the StorageBlobAccount setting, while queue reads and deletes use the
         /// StorageQueueAccount setting, so blobs and queues can live in different storage accounts.
         /// </summary>
-        string _storageBlobAccount = "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
+        string _storageBlobAccount = ConfigurationManager.AppSettings["StorageBlobAccount"];
         string _azureContainerName = "";
         string _compileQueueName = "";
         string _uploadQueueName = "";
