@@ -69,9 +69,9 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         break;
                     case 1:
                         DoProcessing(initializeSettingsCounter, initializeSettingsTotalCount);
-                        // This equality only holds when a day divides evenly by the interval;
-                        // otherwise the counter never resets.
-                        if (initializeSettingsCounter == initializeSettingsTotalCount)
+                        // Resets once a day's worth of ticks has passed, also when a day does not
+                        // divide evenly by the interval.
+                        if (initializeSettingsCounter >= initializeSettingsTotalCount)
                         {
                             initializeSettingsCounter = 0;
                         }

@@ -164,9 +164,9 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         _log.LogDataLocally($"Error creating document: {ex.Message}, {ex.ToString()}, {ex.InnerException}");
                     }
 
-                    // The comparison is case-sensitive, so ".PDF" or any other extension is
+                    // The comparison ignores case, so ".PDF" is a PDF too; any other extension is
                     // imported with the Word content type.
-                    if (Path.GetExtension(filePath) == ".pdf")
+                    if (string.Equals(Path.GetExtension(filePath), ".pdf", StringComparison.OrdinalIgnoreCase))
                     {
                         //Uploading Electronic Document provided.
                         try
@@ -255,9 +255,8 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                                 catch (Exception ex)
                                 {
                                     _log.LogDataLocally($"Failed populating Field Data: {ex.Message}, {ex.ToString()}, {ex.InnerException}");
-                                    // Add throws if the same field name fails twice; that
-                                    // exception leaves the loop and is handled by the outer catch.
-                                    fieldErrors.Add(compileField.Name, ex.Message);
+                                    // A second failure of the same field name keeps its last message.
+                                    fieldErrors[compileField.Name] = ex.Message;
                                 }
                             }
                         }
