@@ -50,7 +50,7 @@ namespace VelroNex.Core {
                 nw = (int) Math.Ceiling(Math.Abs(w * cos) + Math.Abs(h * sin) - 1e-6);
                 nh = (int) Math.Ceiling(Math.Abs(w * sin) + Math.Abs(h * cos) - 1e-6);
             }
-            uint fill = HasAlpha(source.Format) ? 0x00FFFFFFu : 0xFFFFFFFFu;
+            uint fill = Wic.HasAlpha(source.Format) ? 0x00FFFFFFu : 0xFFFFFFFFu;
             bool smooth = (options & LfiRotationOptions.AllowInterpolation) != 0;
             byte[] dst = new byte[checked(nw * nh * 4)];
 
@@ -93,11 +93,6 @@ namespace VelroNex.Core {
                 return fill;
             }
             return (uint) (a + 0.5) << 24 | (uint) (r / a + 0.5) << 16 | (uint) (g / a + 0.5) << 8 | (uint) (b / a + 0.5);
-        }
-
-        private static bool HasAlpha(PixelFormat f) {
-            return f == PixelFormats.Bgra32 || f == PixelFormats.Pbgra32 || f == PixelFormats.Rgba64 || f == PixelFormats.Prgba64
-                || f == PixelFormats.Rgba128Float || f == PixelFormats.Prgba128Float;
         }
     }
 }

@@ -658,9 +658,7 @@ namespace VelroNex.Core
             byte[] src = ReadBgra32(source, sourceRect);
             byte[] alpha = ReadBgra32(mask, maskRect);
             byte[] dst = ReadBgra32(target);
-            PixelFormat mf = mask.Format;
-            bool maskHasAlpha = mf == PixelFormats.Bgra32 || mf == PixelFormats.Pbgra32 || mf == PixelFormats.Rgba64 || mf == PixelFormats.Prgba64
-                || mf == PixelFormats.Rgba128Float || mf == PixelFormats.Prgba128Float
+            bool maskHasAlpha = Wic.HasAlpha(mask.Format)
                 || mask.Palette != null && mask.Palette.Colors != null && mask.Palette.Colors.Any(c => c.A != 255);
             for (int i = 0; i < dst.Length; i += 4)
             {

@@ -361,6 +361,13 @@ namespace VelroNex.Internal
             return gray < 0 ? null : new LfBitmapPalette((LfBitmapPaletteType)(gray == 0 ? 2 : 9 + gray));
         }
 
+        /// <summary>Whether the format carries an alpha channel.</summary>
+        internal static bool HasAlpha(PixelFormat f)
+        {
+            return f == PixelFormats.Bgra32 || f == PixelFormats.Pbgra32 || f == PixelFormats.Rgba64 || f == PixelFormats.Prgba64
+                || f == PixelFormats.Rgba128Float || f == PixelFormats.Prgba128Float;
+        }
+
         internal static bool IsIndexed(PixelFormat format)
         {
             return format == PixelFormats.Indexed1 || format == PixelFormats.Indexed2 || format == PixelFormats.Indexed4 || format == PixelFormats.Indexed8;
