@@ -99,6 +99,27 @@ internal unsafe struct IWICBitmapFlipRotator
     internal int Initialize(IWICBitmapSource* source, int options) { fixed (IWICBitmapFlipRotator* p = &this) return ((delegate* unmanaged[Stdcall]<IWICBitmapFlipRotator*, IWICBitmapSource*, int, int>)v[8])(p, source, options); }
 }
 
+/// <summary>IWICBitmapFrameDecode derives from IWICBitmapSource (slots 3-7), so a frame may be used as one.</summary>
+internal unsafe struct IWICBitmapFrameDecode
+{
+    void** v;
+    internal int GetMetadataQueryReader(IWICMetadataQueryReader** result) { fixed (IWICBitmapFrameDecode* p = &this) return ((delegate* unmanaged[Stdcall]<IWICBitmapFrameDecode*, IWICMetadataQueryReader**, int>)v[8])(p, result); }
+}
+
+internal unsafe struct IWICMetadataQueryReader
+{
+    void** v;
+    internal int GetMetadataByName(char* name, PROPVARIANT* value) { fixed (IWICMetadataQueryReader* p = &this) return ((delegate* unmanaged[Stdcall]<IWICMetadataQueryReader*, char*, PROPVARIANT*, int>)v[5])(p, name, value); }
+}
+
+/// <summary>PROPVARIANT: the type, three reserved words, then the value; 24 bytes is its 64-bit size.</summary>
+[StructLayout(LayoutKind.Explicit, Size = 24)]
+internal struct PROPVARIANT
+{
+    [FieldOffset(0)] public ushort vt;
+    [FieldOffset(8)] public ushort uiVal;
+}
+
 /// <summary>IWICStream: IUnknown, then ISequentialStream and IStream (slots 3-13), then its own.</summary>
 internal unsafe struct IWICStream
 {

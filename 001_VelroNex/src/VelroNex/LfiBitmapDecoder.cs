@@ -37,12 +37,16 @@ namespace VelroNex
         }
 
         /// <summary>Initializes a decoder over an image held in a stream, read from its current position.</summary>
-        /// <param name="stream">The stream; a seekable one is read again, from the same position, for each frame.</param>
+        /// <param name="stream">The stream; a seekable one is read again, from the same position, for each frame,
+        /// and any other is read once, here, into a buffer.</param>
         public LfiBitmapDecoder(Stream stream)
         {
             if (stream == null)
                 throw new ArgumentNullException("stream");
-            m_stream = stream;
+            if (stream.CanSeek)
+                m_stream = stream;
+            else
+                m_buffer = Wic.ReadAll(stream);
             Initialize();
         }
 
@@ -77,7 +81,7 @@ namespace VelroNex
         };
         static readonly int[] s_containerCodes = { 1, 3, 4, 10, 20, 30, 32 }; // BMP, GIF, ICO, TIFF, PNG, JPEG, JPEG XR
 
-        // The codec each LfiContainerFormat implies; a TIFF's compression is per frame and not read here.
+        // The codec each LfiContainerFormat implies; a TIFF's compression is per frame (TiffCodec).
         static readonly LfiBitmapCodec[] s_codecs =
         {
             LfiBitmapCodec.Unknown, LfiBitmapCodec.Unknown, LfiBitmapCodec.Jpeg, LfiBitmapCodec.Bmp, LfiBitmapCodec.Png,
@@ -120,12 +124,30 @@ namespace VelroNex
                     LfiBitmapFrame frame = new LfiBitmapFrame();
                     frame.m_decoder = this;
                     frame.m_frameIndex = frameIndex;
-                    frame.m_codec = s_codecs[(int)m_format];
+                    frame.m_codec = m_format == LfiContainerFormat.Tiff ? TiffCodec(Wic.TiffCompression(f)) : s_codecs[(int)m_format];
                     frame.m_format = Wic.Stat(f, out frame.m_width, out frame.m_height, out frame.m_dpiX, out frame.m_dpiY);
                     return frame;
                 }
                 finally { Wic.Release(f); }
             });
+        }
+
+        /// <summary>The codec a TIFF Compression tag value names.</summary>
+        private static LfiBitmapCodec TiffCodec(int compression)
+        {
+            switch (compression)
+            {
+                case 1: return LfiBitmapCodec.TiffRaw;
+                case 3: return LfiBitmapCodec.FaxGroup3;
+                case 4: return LfiBitmapCodec.FaxGroup4;
+                case 5: return LfiBitmapCodec.TiffLzw;
+                case 6:
+                case 7: return LfiBitmapCodec.Jpeg;
+                case 8:
+                case 32946: return LfiBitmapCodec.TiffFlate;
+                case 32773: return LfiBitmapCodec.PackBits;
+                default: return LfiBitmapCodec.Unknown;
+            }
         }
 
         /// <summary>

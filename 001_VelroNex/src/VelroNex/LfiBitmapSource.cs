@@ -36,7 +36,7 @@ namespace VelroNex
 
         /// <summary>
         /// Freezable cloning needs a fresh instance; the parameterless constructor leaves m_bitmap
-        /// null until CloneFrom fills it.
+        /// null until CloneFrom gives it a core bitmap of its own.
         /// </summary>
         protected override System.Windows.Freezable CreateInstanceCore()
         {
@@ -70,8 +70,9 @@ namespace VelroNex
 
         protected virtual void CloneFrom(LfiBitmapSource source)
         {
-            // Calls m_bitmap on the target, so the target must already hold a core bitmap when
-            // this runs.
+            // A fresh instance from CreateInstanceCore holds no core bitmap yet; it gets its own.
+            if (m_bitmap == null)
+                m_bitmap = new Core.LfBitmapSource();
             m_bitmap.InternalCloneFrom(source.m_bitmap);
         }
 

@@ -190,6 +190,13 @@ namespace VelroNex
 				LfiBitmapSource bm = m_bitmap;
 				if (bm != null) return bm.Palette;
 
+				// A frame made from a core bitmap has no decoder; that bitmap's palette answers.
+				if (m_decoder == null)
+				{
+					LfBitmapPalette core = m_corebm.Palette;
+					return core == null ? null : LfiBitmapSource.ToBitmapPalette(core);
+				}
+
 				// Only when no managed bitmap is loaded is the palette read from the decoder. It
 				// is then cached, so the decoder is asked at most once per frame.
 				p = m_decoder.GetPalette(m_frameIndex);
@@ -885,9 +892,15 @@ namespace VelroNex
 		protected sealed override Freezable CreateInstanceCore() { return new LfiWriteableBitmap(); }
 
 		/// <summary>
-		/// Copies the source's core bitmap into this instance's existing writeable core object.
+		/// Copies the source's core bitmap into this instance's writeable core object, made here for
+		/// a fresh instance from CreateInstanceCore.
 		/// </summary>
-		protected sealed override void CloneFrom(LfiBitmapSource source) { m_wbm.InternalCloneFrom(source.CoreBitmap); }
+		protected sealed override void CloneFrom(LfiBitmapSource source)
+		{
+			if (m_wbm == null)
+				m_bitmap = m_wbm = new LfWriteableBitmap();
+			m_wbm.InternalCloneFrom(source.CoreBitmap);
+		}
 
 		/// <summary>
 		/// Lets this method see corrupted-state exceptions raised by native code during disposal,

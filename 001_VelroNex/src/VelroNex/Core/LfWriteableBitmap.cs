@@ -282,7 +282,7 @@ namespace VelroNex.Core
             }
         }
 
-        private LfWriteableBitmap()
+        internal LfWriteableBitmap()
         {
             m_pBitmap = new WicBitmapComPointer();
             m_pBMLock = new WicBitmapLockComPointer();
@@ -695,12 +695,20 @@ namespace VelroNex.Core
             return ReadBgra32(rect);
         }
 
+        /// <summary>
+        /// Reads through a copy of the locked bytes padded to stride * height, as the lock's buffer may
+        /// end without the last row's padding.
+        /// </summary>
         private unsafe byte[] ReadBgra32(Int32Rect rect)
         {
             Lock();
             try
             {
-                IWICBitmap* copy = Wic.FromMemory((byte*)m_buffer, m_width, m_height, m_stride, m_cbBuffer, m_format, m_palette);
+                byte[] bytes = new byte[m_stride * m_height];
+                Marshal.Copy(m_buffer, bytes, 0, Math.Min(m_cbBuffer, bytes.Length));
+                IWICBitmap* copy;
+                fixed (byte* p = bytes)
+                    copy = Wic.FromMemory(p, m_width, m_height, m_stride, bytes.Length, m_format, m_palette);
                 try { return Wic.ReadBgra32((IWICBitmapSource*)copy, rect); }
                 finally { Wic.Release(copy); }
             }

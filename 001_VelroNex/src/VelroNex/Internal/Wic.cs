@@ -135,25 +135,28 @@ namespace VelroNex.Internal
         /// <summary>
         /// New source in format. An indexed format is reached through Bgra32, so colours rather than
         /// another palette's indices carry over, and uses palette, or when that is null an optimal
-        /// palette of the format's size.
+        /// palette of the format's size; that reserves a transparent entry, which pixels under half
+        /// opacity take, when the source has transparent pixels.
         /// </summary>
         internal static IWICBitmapSource* Convert(IWICBitmapSource* src, PixelFormat format, LfBitmapPalette palette)
         {
             Guid id = FormatId(format);
             if (!IsIndexed(format))
-                return FormatIndex(src) == Array.IndexOf(LfBitmapSource.PixelFormatTable, format) ? AddRef(src) : Converter(src, &id, null);
+                return FormatIndex(src) == Array.IndexOf(LfBitmapSource.PixelFormatTable, format) ? AddRef(src) : Converter(src, &id, null, 0);
             IWICBitmapSource* bgra = Convert(src, PixelFormats.Bgra32, null);
             IWICPalette* pal = null;
             try
             {
+                int transparent = 0;
                 if (palette != null)
                     pal = MakePalette(palette);
                 else
                 {
+                    transparent = HasTransparency(bgra) ? 1 : 0;
                     IWICPalette* optimal = NewPalette();
-                    pal = (IWICPalette*)Done(optimal, optimal->InitializeFromBitmap(bgra, 1u << format.BitsPerPixel, 0));
+                    pal = (IWICPalette*)Done(optimal, optimal->InitializeFromBitmap(bgra, 1u << format.BitsPerPixel, transparent));
                 }
-                return Converter(bgra, &id, pal);
+                return Converter(bgra, &id, pal, transparent * 50.0);
             }
             finally
             {
@@ -162,12 +165,24 @@ namespace VelroNex.Internal
             }
         }
 
-        static IWICBitmapSource* Converter(IWICBitmapSource* src, Guid* format, IWICPalette* palette)
+        static IWICBitmapSource* Converter(IWICBitmapSource* src, Guid* format, IWICPalette* palette, double alphaThresholdPercent)
         {
             IWICFormatConverter* c;
             Check(Factory->CreateFormatConverter(&c));
-            // No dithering, no alpha threshold, WICBitmapPaletteTypeCustom (the palette given).
-            return (IWICBitmapSource*)Done(c, c->Initialize(src, format, 0, palette, 0.0, 0));
+            // No dithering, WICBitmapPaletteTypeCustom (the palette given).
+            return (IWICBitmapSource*)Done(c, c->Initialize(src, format, 0, palette, alphaThresholdPercent, 0));
+        }
+
+        /// <summary>Whether any pixel of a Bgra32 source is less than opaque.</summary>
+        static bool HasTransparency(IWICBitmapSource* bgra)
+        {
+            uint w, h;
+            Check(bgra->GetSize(&w, &h));
+            byte[] p = ReadBgra32(bgra, new Int32Rect(0, 0, (int)w, (int)h));
+            for (int i = 3; i < p.Length; i += 4)
+                if (p[i] != 255)
+                    return true;
+            return false;
         }
 
         /// <summary>32bpp BGRA copy (not premultiplied) of src's pixels, stride width * 4.</summary>
@@ -460,6 +475,30 @@ namespace VelroNex.Internal
             IWICBitmapSource* frame;
             Check(decoder->GetFrame((uint)frameIndex, &frame));
             return frame;
+        }
+
+        [DllImport("ole32.dll")]
+        static extern int PropVariantClear(PROPVARIANT* value);
+
+        /// <summary>A TIFF frame's Compression tag (259), or 0 when the frame's metadata doesn't hold it.</summary>
+        internal static int TiffCompression(IWICBitmapSource* frame)
+        {
+            IWICMetadataQueryReader* reader;
+            if (((IWICBitmapFrameDecode*)frame)->GetMetadataQueryReader(&reader) < 0)
+                return 0;
+            PROPVARIANT value = default(PROPVARIANT);
+            try
+            {
+                int hr;
+                fixed (char* name = "/ifd/{ushort=259}")
+                    hr = reader->GetMetadataByName(name, &value);
+                return hr >= 0 && value.vt == 18 /* VT_UI2 */ ? value.uiVal : 0;
+            }
+            finally
+            {
+                PropVariantClear(&value);
+                Release(reader);
+            }
         }
 
         /// <summary>The rest of stream from its position; a seekable stream is put back there, so it can be read again.</summary>
