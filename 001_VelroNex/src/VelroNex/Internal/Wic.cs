@@ -152,7 +152,7 @@ namespace VelroNex.Internal
                     pal = MakePalette(palette);
                 else
                 {
-                    transparent = HasTransparency(bgra) ? 1 : 0;
+                    transparent = HasTransparency(src, bgra) ? 1 : 0;
                     IWICPalette* optimal = NewPalette();
                     pal = (IWICPalette*)Done(optimal, optimal->InitializeFromBitmap(bgra, 1u << format.BitsPerPixel, transparent));
                 }
@@ -173,9 +173,15 @@ namespace VelroNex.Internal
             return (IWICBitmapSource*)Done(c, c->Initialize(src, format, 0, palette, alphaThresholdPercent, 0));
         }
 
-        /// <summary>Whether any pixel of a Bgra32 source is less than opaque.</summary>
-        static bool HasTransparency(IWICBitmapSource* bgra)
+        /// <summary>
+        /// Whether any pixel of src, read as bgra, is less than opaque; a format of the table without
+        /// alpha or a palette is opaque throughout and isn't read.
+        /// </summary>
+        static bool HasTransparency(IWICBitmapSource* src, IWICBitmapSource* bgra)
         {
+            int index = FormatIndex(src);
+            if (index >= 0 && !HasAlpha(LfBitmapSource.PixelFormatTable[index]) && !IsIndexed(LfBitmapSource.PixelFormatTable[index]))
+                return false;
             uint w, h;
             Check(bgra->GetSize(&w, &h));
             byte[] p = ReadBgra32(bgra, new Int32Rect(0, 0, (int)w, (int)h));
