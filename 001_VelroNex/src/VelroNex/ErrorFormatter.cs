@@ -38,7 +38,7 @@ namespace VelroNex
         {
             if (obj == null)
                 return "(FileStream: null)";
-            return (string.Format("(FileStream: name {0}, length {1})", obj.Name, obj.Length));
+            return (string.Format("(FileStream: name {0}, length {1})", obj.Name, obj.CanSeek ? obj.Length.ToString() : "unknown"));
         }
 
         public static string FromStream(Stream obj)
@@ -50,9 +50,8 @@ namespace VelroNex
             FileStream fs = obj as FileStream;
             if (fs != null)
                 return FromFileStream(fs);
-            // Length throws NotSupportedException on streams that cannot seek, so this description
-            // fails for such streams.
-            return (string.Format("(Stream: length {0})", obj.Length));
+            // Length throws NotSupportedException on streams that cannot seek, so theirs is shown as unknown.
+            return (string.Format("(Stream: length {0})", obj.CanSeek ? obj.Length.ToString() : "unknown"));
         }
 
         public static string FromUri(Uri obj)

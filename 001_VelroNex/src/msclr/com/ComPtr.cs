@@ -37,8 +37,8 @@ namespace msclr.com
         }
 
         /// <summary>
-        /// Takes ownership of a COM interface pointer, which is then
-        /// wrapped by this object.
+        /// Wraps a COM interface pointer; the wrapper takes a reference of its own, so the
+        /// caller still releases the one it passed.
         /// </summary>
         /// <param name="_right">
         /// Native COM interface pointer.
