@@ -154,14 +154,15 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                     try
                     {
                         // AutoRename makes the repository pick a new name rather than fail when an
-                        // entry with this name already exists. If creation fails the error is only
-                        // logged, the id stays 0, and the later steps run against entry 0.
+                        // entry with this name already exists. If creation fails the error is logged
+                        // and rethrown, so the outer catch reports it and nothing is filed.
                         parentFolderId = Document.Create(laserficheUploadPath, null, EntryNameOption.AutoRename, session);
                         documentImporter.Document = Document.GetDocumentInfo(parentFolderId, session);
                     }
                     catch (Exception ex)
                     {
                         _log.LogDataLocally($"Error creating document: {ex.Message}, {ex.ToString()}, {ex.InnerException}");
+                        throw;
                     }
 
                     // The comparison ignores case, so ".PDF" is a PDF too; any other extension is
@@ -177,6 +178,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         catch (Exception ex)
                         {
                             _log.LogDataLocally($"Failed to upload PDF: {ex.Message}, {ex.ToString()}, {ex.InnerException}");
+                            throw;
                         }
                     }
                     else
@@ -190,6 +192,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         catch (Exception ex)
                         {
                             _log.LogDataLocally($"Failed to upload Docx: {ex.Message}, {ex.ToString()}, {ex.InnerException}");
+                            throw;
                         }
                     }
 
@@ -394,7 +397,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                             }
                             else if (entryType == "" || entryType == "shortcut")
                             {
-                                var entry = Entry.GetEntryInfo((int)listing.MarkedEntryIds[i], session);
+                                var entry = Entry.GetEntryInfo(int.Parse(listing.GetDatumAsString(i, SystemColumn.EntryId)), session);
 
                                 entry = Entry.GetEntryInfo((int)((ShortcutInfo)entry).TargetId, session);
 
@@ -736,7 +739,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
 
         /// <summary>
         /// Does nothing for a null session, which is what every handler passes when no message was
-        /// read or login was never attempted.
+        /// read or login did not succeed.
         /// </summary>
         private void SessionLogout(Session session)
         {
@@ -769,8 +772,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
         }
 
         /// <summary>
-        /// Login errors are only logged, so the caller still gets a session, which may be
-        /// unauthenticated, and later repository calls fail instead.
+        /// Login errors are logged and rethrown, so the caller never gets an unauthenticated session.
         /// </summary>
         public Session LaserficheUserLogin(LaserficheSettingsModel settings, RepositoryRegistration rr)
         {
@@ -794,6 +796,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
             {
                 _log.LogDataLocally($"Error Occurred Attempting to login to Laserfiche, Error Message: {ex.Message}", 2);
                 _log.LogDataLocally($"Error Occurred Attempting to login to Laserfiche, Error Stack Trace: {ex.StackTrace}");
+                throw;
             }
 
             return session;
@@ -807,8 +810,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                                                            settings.LoginLaserfiche, settings.PasswordLaserfiche);
             try
             {
-                // The login is first attempted while impersonating the domain account and then
-                // attempted again without it on the same session.
+                // The login runs while impersonating the domain account.
                 Impersonation.RunAsUser(myImpersonateCredentials, LogonType.Interactive, () =>
                 {
                     if (!string.IsNullOrEmpty(settings.LoginLaserfiche))
@@ -820,14 +822,6 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                     }
                 });
 
-                if (!string.IsNullOrEmpty(settings.LoginLaserfiche))
-                    session.LogIn(settings.LoginLaserfiche, settings.PasswordLaserfiche, rr);
-                else
-                {
-                    _log.LogDataLocally($"Laserficehe Login was Null or Empty, attempting to login using the Repository Registration Only");
-                    session.LogIn(rr);
-                }
-
                 _log.LogDataLocally($"Laserficehe Session User Authenticated: {session.IsAuthenticated.ToString()}");
                 _log.LogDataLocally($"Laserficehe Session User Conncted: {session.IsConnected.ToString()}");
                 _log.LogDataLocally($"Laserficehe Session Username: {session.UserName}");
@@ -837,6 +831,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
             {
                 _log.LogDataLocally($"Error Occurred Attempting to login to Laserfiche, Error Message: {ex.Message}", 2);
                 _log.LogDataLocally($"Error Occurred Attempting to login to Laserfiche, Error Stack Trace: {ex.StackTrace}");
+                throw;
             }
 
             return session;
@@ -855,9 +850,10 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
             _log.LogDataLocally($"GetSettings", 2);
             var settings = new LaserficheSettingsModel();
 
-            var client = new HttpClient();
+            HttpResponseMessage response;
             _log.LogDataLocally($"API URL: {_baseUrl + "/api/laserfiche/LaserficheSettings"}");
-            var response = client.GetAsync(_baseUrl + "/api/laserfiche/LaserficheSettings").Result;
+            using (var client = new HttpClient())
+                response = client.GetAsync(_baseUrl + "/api/laserfiche/LaserficheSettings").Result;
             if (response.IsSuccessStatusCode)
             {
                 settings = JsonConvert.DeserializeObject<LaserficheSettingsModel>(response.Content.ReadAsStringAsync().Result);

@@ -160,25 +160,15 @@ namespace Laserfiche.RepositoryAccess
         {
             _columns = columns;
             foreach (var entry in entries)
-            {
                 _rows.Add(new[] { IOPath.GetFileName(entry.Dir), entry.Id.ToString(), entry.Type.ToString(), Store.WinPath(session, entry.Dir), parentId.ToString() });
-                MarkedEntryIds[_rows.Count] = entry.Id;
-            }
         }
 
         public int RowsCount => _rows.Count;
 
-        /// <summary>Entry id by row number.</summary>
-        public Dictionary<int, int> MarkedEntryIds { get; } = new Dictionary<int, int>();
-
         /// <summary>Null for a column not added to the settings.</summary>
         public string GetDatumAsString(int row, SystemColumn column) => _columns.Contains(column) ? _rows[row - 1][(int)column] : null;
 
-        public void Dispose()
-        {
-            _rows.Clear();
-            MarkedEntryIds.Clear();
-        }
+        public void Dispose() => _rows.Clear();
     }
 
     public class TemplateFieldInfo
