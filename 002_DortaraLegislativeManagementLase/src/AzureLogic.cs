@@ -105,10 +105,9 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
         }
 
         /// <summary>
-        /// Despite the name this blocks until the upload finishes, so the byte array must stay
-        /// unchanged until it returns.
+        /// Blocks until the upload finishes, so the byte array must stay unchanged until it returns.
         /// </summary>
-        public void SaveAzureFileAsync(string path, byte[] file)
+        public void SaveAzureFile(string path, byte[] file)
         {
             var storageAccount = CloudStorageAccount.Parse(_storageBlobAccount);
             var blobClient = storageAccount.CreateCloudBlobClient();

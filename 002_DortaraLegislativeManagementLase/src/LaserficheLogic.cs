@@ -97,8 +97,8 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                     // Removes every occurrence of the file name text, not just the last, so a
                     // folder whose name contains the file name would be altered as well.
                     string directoryNameOnly = laserficheUploadPath.Replace(Path.GetFileName(laserficheUploadPath), "");
-                    var directoryExists = false;
-                    var stringHelper = string.Empty;
+                    var directoryMissing = false;
+                    var folderPath = string.Empty;
 
                     // Walks the target path one level at a time, building it up from the root, so
                     // every missing parent is created before its child. For "\Meetings\2024\" the
@@ -110,17 +110,17 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         // the root, so the root is checked again at the end.
                         if (string.IsNullOrEmpty(directory))
                         {
-                            stringHelper = @"\";
+                            folderPath = @"\";
                         }
                         else
-                            stringHelper += directory + @"\";
+                            folderPath += directory + @"\";
 
                         try
                         {
-                            var folderInfoObj = Folder.GetFolderInfo(stringHelper, session);
+                            var folderInfoObj = Folder.GetFolderInfo(folderPath, session);
                             // A null info also marks the level for creation; a level that already
                             // exists leaves the flag false so the existing folder is kept as is.
-                            directoryExists = folderInfoObj == null ? true : false;
+                            directoryMissing = folderInfoObj == null;
                         }
                         catch (Exception ex)
                         {
@@ -129,16 +129,16 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                             // any other error is rethrown and sends the whole message to the outer
                             // catch, which removes it from the queue.
                             if (ex.Message.Contains("9001")) // Need to create the folder
-                                directoryExists = true;
+                                directoryMissing = true;
                             else
                                 throw ex;
                         }
 
                         // This is here incase it is a new compile and the directory structure does not exist
-                        if (directoryExists)
+                        if (directoryMissing)
                         {
                             var folderObj = new FolderInfo(session);
-                            folderObj.Create(stringHelper, EntryNameOption.None);
+                            folderObj.Create(folderPath, EntryNameOption.None);
 
                             // Confirm the folder creation to Repository 
                             folderObj.Save();
@@ -148,7 +148,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                     }
 
                     var documentImporter = new DocumentImporter();
-                    var parentFolderId = 0;
+                    var documentId = 0;
 
                     // This needs to create a document then pass it to the document importer and then save the document information to a variable. 
                     try
@@ -156,8 +156,8 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         // AutoRename makes the repository pick a new name rather than fail when an
                         // entry with this name already exists. If creation fails the error is logged
                         // and rethrown, so the outer catch reports it and nothing is filed.
-                        parentFolderId = Document.Create(laserficheUploadPath, null, EntryNameOption.AutoRename, session);
-                        documentImporter.Document = Document.GetDocumentInfo(parentFolderId, session);
+                        documentId = Document.Create(laserficheUploadPath, null, EntryNameOption.AutoRename, session);
+                        documentImporter.Document = Document.GetDocumentInfo(documentId, session);
                     }
                     catch (Exception ex)
                     {
@@ -198,7 +198,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
 
                     // The entry is read again after import so the template and field values are
                     // written to the stored document.
-                    var document = Entry.GetEntryInfo(parentFolderId, session);
+                    var document = Entry.GetEntryInfo(documentId, session);
 
                     var repositoryContext = new RepositoryContext(session);
 
@@ -353,21 +353,21 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
 
                     session = RepositoryLogin(_settings.CustomerServerLaserfiche, _settings.CustomerRepositoryLaserfiche);
 
-                    var folderInfoListings = Folder.GetFolderInfo(info.Path, session);
+                    var folderInfo = Folder.GetFolderInfo(info.Path, session);
 
                     //This needs to pull in a string that tells me what the entries that we need. 
 
-                    EntryListingSettings StringOpenParameters = new EntryListingSettings();
-                    StringOpenParameters.EntryFilter = EntryTypeFilter.Both;
-                    StringOpenParameters.AddColumn(SystemColumn.Name);
-                    StringOpenParameters.AddColumn(SystemColumn.EntryId);
-                    StringOpenParameters.AddColumn(SystemColumn.EntryType);
-                    StringOpenParameters.AddColumn(SystemColumn.PathName);
-                    StringOpenParameters.AddColumn(SystemColumn.ParentId);
+                    EntryListingSettings listingSettings = new EntryListingSettings();
+                    listingSettings.EntryFilter = EntryTypeFilter.Both;
+                    listingSettings.AddColumn(SystemColumn.Name);
+                    listingSettings.AddColumn(SystemColumn.EntryId);
+                    listingSettings.AddColumn(SystemColumn.EntryType);
+                    listingSettings.AddColumn(SystemColumn.PathName);
+                    listingSettings.AddColumn(SystemColumn.ParentId);
 
                     // The listing is opened with a row limit of 10000; entries beyond it are not
                     // returned.
-                    using (FolderListing listing = folderInfoListings.OpenFolderListing(StringOpenParameters, 10000))
+                    using (FolderListing listing = folderInfo.OpenFolderListing(listingSettings, 10000))
                     {
                         _log.LogDataLocally($"Getting the folder listings");
                         int numRows = listing.RowsCount;
@@ -575,10 +575,9 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                         // same name overwrite each other in storage.
                         string azurePath = "laserfiche/" + name;
                         _log.LogDataLocally($"Azure Path: {azurePath}");
-                        // The save call is not awaited, so the temp file may be deleted and the
-                        // service notified before the upload finishes; the bytes are already in
-                        // memory.
-                        _azureLogic.SaveAzureFileAsync(azurePath, bytes);
+                        // The save returns once the upload has finished, so the service is
+                        // notified only after the file is in storage.
+                        _azureLogic.SaveAzureFile(azurePath, bytes);
 
                         using (var client = new HttpClient())
                         {
@@ -668,20 +667,20 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
 
                     foreach (var templateInfo in repositoryContext.Templates)
                     {
-                        var templates = Template.GetInfo(templateInfo.Name, session);
+                        var template = Template.GetInfo(templateInfo.Name, session);
 
-                        var tempResults = new TemplateResultModel();
+                        var templateResult = new TemplateResultModel();
 
-                        tempResults.Fields = new List<string>();
+                        templateResult.Fields = new List<string>();
 
-                        tempResults.Name = templateInfo.Name;
+                        templateResult.Name = templateInfo.Name;
 
-                        foreach (var infoObj in templates.Fields)
+                        foreach (var fieldInfo in template.Fields)
                         {
-                            tempResults.Fields.Add(infoObj.Name);
+                            templateResult.Fields.Add(fieldInfo.Name);
                         }
 
-                        templateFields.Add(tempResults);
+                        templateFields.Add(templateResult);
                     }
 
                     var infoModel = JsonConvert.DeserializeObject<LaserficheRequestFieldsModel>(queueObj.AsString);
@@ -690,14 +689,14 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
                     {
                         // The request body is read only for the user and connection ids; the
                         // templates are listed the same way whatever it contains.
-                        var queryString = new TemplateFieldsResponse
+                        var fieldsResponse = new TemplateFieldsResponse
                         {
-                            ConnectionId = infoModel?.ConnectionId ?? null,
-                            UserId = infoModel?.UserId ?? null,
+                            ConnectionId = infoModel?.ConnectionId,
+                            UserId = infoModel?.UserId,
                             Fields = templateFields,
                         };
 
-                        var json = JsonConvert.SerializeObject(queryString);
+                        var json = JsonConvert.SerializeObject(fieldsResponse);
 
                         var content = new ByteArrayContent(Encoding.UTF8.GetBytes(json));
                         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
