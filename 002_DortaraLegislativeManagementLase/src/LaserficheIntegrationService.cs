@@ -90,7 +90,7 @@ namespace Dortara.LegislativeManagement.LaserficheIntegration
         public void DoProcessing(double initializeSettingsCounter, double initializeSettingsTotalCount)
         {
             // Settings are reloaded on the first pass and again once per day's worth of ticks.
-            var initializeSettings = (initializeSettingsCounter == initializeSettingsTotalCount || initializeSettingsCounter == 0) ? true : false;
+            var initializeSettings = initializeSettingsCounter == initializeSettingsTotalCount || initializeSettingsCounter == 0;
             LaserficheLogic laserficheLogic = new LaserficheLogic(initializeSettings);
             laserficheLogic.SendTemplateFields();
             laserficheLogic.GetPartialFilesForDownload();
