@@ -1,12 +1,5 @@
 namespace VelroNex
 {
-    using IPoint = System.Windows.Point;
-    using ISize = System.Windows.Size;
-    using IMatrix = System.Windows.Media.Matrix;
-    using IColor = System.Windows.Media.Color;
-    using ILTransform = System.Windows.Media.Transform;
-    using ITScaleTransform = System.Windows.Media.ScaleTransform;
-
     /// <summary>
     /// This struct contains advanced options for image rendering.
     /// </summary>

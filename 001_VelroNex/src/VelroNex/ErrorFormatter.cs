@@ -18,20 +18,16 @@ namespace VelroNex
         {
             if (obj == null)
                 return "(BitmapSource: null)";
-            // Format is read into a local before formatting; PixelFormat.ToString gives its
-            // readable name.
-            System.Windows.Media.PixelFormat format = obj.Format;
             return (string.Format("(BitmapSource: width {0}, height {1}, format {2})",
-                obj.PixelWidth, obj.PixelHeight, format.ToString()));
+                obj.PixelWidth, obj.PixelHeight, obj.Format));
         }
 
         public static string FromBitmapSource(System.Windows.Media.Imaging.BitmapSource obj) 
         {
             if (obj == null)
                 return "(BitmapSource: null)";
-            System.Windows.Media.PixelFormat format = obj.Format;
             return (string.Format("(BitmapSource: width {0}, height {1}, format {2})",
-                obj.PixelWidth, obj.PixelHeight, format.ToString()));
+                obj.PixelWidth, obj.PixelHeight, obj.Format));
         }
 
         public static string FromFileStream(FileStream obj)
@@ -97,7 +93,7 @@ namespace VelroNex
             StringBuilder message = new StringBuilder();
             // The module's message text is preferred; when it returns null the COMException built
             // below supplies the runtime's text for the same code.
-            char* messageText = Module1.GetErrorMessage(hr);
+            char* messageText = WicErrorMessages.GetErrorMessage(hr);
             if (messageText != null)
             {
                 message.Append("(HRESULT: 0x");

@@ -66,7 +66,7 @@ namespace VelroNex
         /// </summary>
         public bool Contains(LfiBitmapFrame item)
         {
-            return item == null ? false : Array.IndexOf(m_frames, item) != -1;
+            return item != null && Array.IndexOf(m_frames, item) != -1;
         }
 
         public void CopyTo(LfiBitmapFrame[] arr, int arrIndex)

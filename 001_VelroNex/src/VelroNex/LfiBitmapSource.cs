@@ -6,7 +6,6 @@ using System.Windows.Media.Imaging;
 
 using VelroNex.Core;
 using VelroNex.Internal;
-using VelroNex.Internal.Resources;
 
 namespace VelroNex
 {

@@ -9,7 +9,6 @@ using System.Runtime.ExceptionServices;
 using VelroNex.Core;
 
 using LfBrightnessContrastAdjustedBitmap = VelroNex.Core.LfBrightnessContrastAdjustedBitmap;
-using LfImageConverter = VelroNex.Core.LfImageConverter;
 
 namespace VelroNex
 {
@@ -296,14 +295,14 @@ namespace VelroNex
 			LfiBitmapSource bm = m_bitmap;
 			if (bm != null)
 			{
-				((IDisposable)bm).Dispose();
+				bm.Dispose();
 				m_bitmap = null;
 			}
 
 			LfBitmapSource corebm = m_corebm;
 			if (corebm != null)
 			{
-				((IDisposable)corebm).Dispose();
+				corebm.Dispose();
 				m_corebm = null;
 			}
 		}
@@ -313,9 +312,7 @@ namespace VelroNex
 		{
 			// Properties are copied once at construction and are not refreshed if the source
 			// changes later.
-			PixelFormat format = m_corebm.Format;
-			
-			m_format = format;
+			m_format = m_corebm.Format;
 			m_dpiX = m_corebm.DpiX;
 			m_dpiY = m_corebm.DpiY;
 			
@@ -555,7 +552,7 @@ namespace VelroNex
 		/// </summary>
 		public LfiWriteableBitmap(LfWriteableBitmap wbm) : base(wbm) { m_wbm = wbm; }
 
-		private void Dispose()
+		private void DisposeWriteableBitmap()
 		{
 			// The core object is disposed once through m_wbm. Both references are then cleared
 			// because they alias the same object.
@@ -912,7 +909,7 @@ namespace VelroNex
 			if (disposing)
 			{
 				// base.Dispose(true) runs even if releasing the core writeable bitmap throws.
-				try { Dispose(); }
+				try { DisposeWriteableBitmap(); }
 				finally { base.Dispose(true); }
 			}
 			else

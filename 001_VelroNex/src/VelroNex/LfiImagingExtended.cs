@@ -4,7 +4,6 @@ using System.Windows.Media;
 using VelroNex.Core;
 
 using LfBrightnessContrastAdjustedBitmap = VelroNex.Core.LfBrightnessContrastAdjustedBitmap;
-using LfImageConverter = VelroNex.Core.LfImageConverter;
 
 namespace VelroNex
 {

@@ -10,8 +10,8 @@ namespace msclr {
     internal class WebResponseHandle : IDisposable {
         private WebResponse m_handle;
 
-        public WebResponseHandle(WebResponse _ptr) {
-            m_handle = _ptr;
+        public WebResponseHandle(WebResponse response) {
+            m_handle = response;
         }
 
         [SpecialName]
@@ -48,8 +48,8 @@ namespace msclr {
     internal class StreamHandle : IDisposable {
         private Stream m_handle;
 
-        public StreamHandle(Stream _ptr) {
-            m_handle = _ptr;
+        public StreamHandle(Stream stream) {
+            m_handle = stream;
         }
 
         [SpecialName]

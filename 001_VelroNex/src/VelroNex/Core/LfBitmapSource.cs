@@ -109,7 +109,7 @@ namespace VelroNex.Core
                 return new LfBitmapPalette(type);
             }
 
-            List<Color> colors = new List<Color>((int)pi->colorCount);
+            List<Color> colors = new List<Color>(pi->colorCount);
 
             // Color entries start four bytes after the start of the info block and are read as
             // consecutive RGBQUAD values, colorCount of them.

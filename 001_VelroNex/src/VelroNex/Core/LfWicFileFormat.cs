@@ -17,12 +17,4 @@ namespace VelroNex.Core
         JPEG = 30,
         JPEGXR = 32
     }
-
-    /// <summary>
-    /// Core name that the using aliases in LfiImaging.cs and LfiImagingExtended.cs refer to; the
-    /// converter's settings live in LfiImageConverter.
-    /// </summary>
-    internal static class LfImageConverter
-    {
-    }
 }

@@ -264,14 +264,12 @@ namespace VelroNex.Core
         public void Unlock()
         {
             // Lock calls nest; the native lock is released only when the count returns to zero.
-            int locks = m_locks;
-            if (locks == 0)
+            if (m_locks == 0)
             {
                 throw new InvalidOperationException("Unlock cannot be called on an unlocked LfWriteableBitmap.");
             }
-            locks = locks - 1;
-            m_locks = locks;
-            if (locks == 0)
+            m_locks--;
+            if (m_locks == 0)
             {
                 // After the last unlock, Buffer, BufferSize and Stride all read zero until the
                 // bitmap is locked again.
@@ -656,14 +654,14 @@ namespace VelroNex.Core
             if (!CheckRect(target, this, "sourceRect"))
                 return;
             byte[] src = ReadBgra32(source, sourceRect);
-            byte[] alpha = ReadBgra32(mask, maskRect);
+            byte[] maskPixels = ReadBgra32(mask, maskRect);
             byte[] dst = ReadBgra32(target);
             bool maskHasAlpha = Wic.HasAlpha(mask.Format)
                 || mask.Palette != null && mask.Palette.Colors != null && mask.Palette.Colors.Any(c => c.A != 255);
             for (int i = 0; i < dst.Length; i += 4)
             {
                 // Brightness with BT.601 weights (B 29, G 150, R 77 of 256).
-                int opacity = maskHasAlpha ? alpha[i + 3] : (alpha[i] * 29 + alpha[i + 1] * 150 + alpha[i + 2] * 77) >> 8;
+                int opacity = maskHasAlpha ? maskPixels[i + 3] : (maskPixels[i] * 29 + maskPixels[i + 1] * 150 + maskPixels[i + 2] * 77) >> 8;
                 if (options.NegateMask)
                     opacity = 255 - opacity;
                 opacity = opacity * src[i + 3] / 255;

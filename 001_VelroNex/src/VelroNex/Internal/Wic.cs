@@ -369,7 +369,7 @@ namespace VelroNex.Internal
                     Check(p->HasAlpha(&alpha));
                     byte* block = stackalloc byte[4 + 4 * 256];
                     LfiPaletteInfo* info = (LfiPaletteInfo*)block;
-                    info->type = (byte)(type == 1 ? 0 : type); // a median-cut palette is a custom colour list
+                    info->type = (byte)(type == 1 ? (int)LfBitmapPaletteType.Custom : type); // a median-cut palette is a custom colour list
                     info->hasAlpha = (byte)(alpha != 0 ? 1 : 0);
                     Check(p->GetColors(Math.Min(count, 256u), (uint*)(block + 4), &count));
                     info->colorCount = (ushort)count;
@@ -379,7 +379,7 @@ namespace VelroNex.Internal
             finally { Release(p); }
             int gray = Array.IndexOf(s_grays, format);
             // FixedBW = 2, FixedGray4 = 10, FixedGray16 = 11, FixedGray256 = 12.
-            return gray < 0 ? null : new LfBitmapPalette((LfBitmapPaletteType)(gray == 0 ? 2 : 9 + gray));
+            return gray < 0 ? null : new LfBitmapPalette(gray == 0 ? LfBitmapPaletteType.FixedBW : (LfBitmapPaletteType)(9 + gray));
         }
 
         /// <summary>Whether the format carries an alpha channel.</summary>
@@ -539,9 +539,4 @@ namespace VelroNex.Internal
             finally { handle.Free(); }
         }
     }
-}
-
-namespace VelroNex.Internal.Resources
-{
-    // Named by a using directive in LfiBitmapSource.cs; the library keeps no resources of its own here.
 }

@@ -51,7 +51,7 @@ namespace msclr.com
 
             if (_right != null)
             {
-                IntPtr iunknown = new IntPtr((void*)_right);
+                IntPtr iunknown = new IntPtr(_right);
                 // A unique wrapper is requested so that ReleaseComObject on it cannot release a
                 // wrapper shared with other managed code.
                 obj_rcw = Marshal.GetUniqueObjectForIUnknown(iunknown);
@@ -65,7 +65,7 @@ namespace msclr.com
         public static bool operator !(ComPtr p)
         {
             // Returns true when no interface is wrapped, mirroring the native "!ptr" test.
-            return p.obj_rcw == null ? true : false;
+            return p.obj_rcw == null;
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace msclr.com
         {
             if (right != null)
             {
-                IntPtr iunknown = new IntPtr((void*)right);
+                IntPtr iunknown = new IntPtr(right);
                 obj_rcw = Marshal.GetUniqueObjectForIUnknown(iunknown);
             }
         }
@@ -121,7 +121,7 @@ namespace msclr.com
 
         private bool valid()
         {
-            return obj_rcw == null ? false : true;
+            return obj_rcw != null;
         }
 
         /// <summary>

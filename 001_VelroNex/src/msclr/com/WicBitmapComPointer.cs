@@ -77,7 +77,7 @@ namespace msclr.com
             }
             finally
             {
-                ((IDisposable)handle).Dispose();
+                handle.Dispose();
             }
         }
     }

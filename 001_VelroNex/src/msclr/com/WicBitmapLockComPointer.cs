@@ -75,7 +75,7 @@ namespace msclr.com
             }
             finally
             {
-                ((IDisposable)handle).Dispose();
+                handle.Dispose();
             }
         }
     }

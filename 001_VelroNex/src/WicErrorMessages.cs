@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The module's own texts for Windows Imaging Component error codes.
+/// The library's own texts for Windows Imaging Component error codes.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class WicErrorMessages
 {
     static readonly Dictionary<int, IntPtr> s_texts = new Dictionary<int, IntPtr>();
 
