@@ -5,7 +5,7 @@
 # ./start.sh blob <name> <file>   uploads a file to the blob container dortara as <name>.
 set -euo pipefail
 cd "$(dirname "$0")"
-out=002_DortaraLegislativeManagementLase/src/bin/Debug/net48
+out=Dortara.LegislativeManagement.LaserficheIntegration/src/bin/Debug/net48
 storage=http://127.0.0.1:1000
 key='Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw=='
 # An account SAS for Azurite's well-known development account.
@@ -27,7 +27,7 @@ case "${1:-}" in
 esac
 
 [ -x node_modules/.bin/azurite ] || npm ci --no-audit --no-fund
-dotnet build 002_DortaraLegislativeManagementLase/src/LaserficheIntegration.csproj -nologo -v:q
+dotnet build Dortara.LegislativeManagement.LaserficheIntegration/src/LaserficheIntegration.csproj -nologo -v:q
 mkdir -p run "$out/repositories/Legislative"
 trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 node_modules/.bin/azurite --disableTelemetry --silent --loose --skipApiVersionCheck --location run/azurite \

@@ -17,4 +17,4 @@ done
 
 export LF_API_SETTINGS="$work/settings.json" MONO_IOMAP=all
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
-mono "$runner" 002_DortaraLegislativeManagementLase/tests/bin/Debug/net48/LaserficheIntegration.Tests.dll -noshadow
+mono "$runner" Dortara.LegislativeManagement.LaserficheIntegration/tests/bin/Debug/net48/LaserficheIntegration.Tests.dll -noshadow
